@@ -162,6 +162,17 @@ namespace AirportMicFix
             return tex;
         }
 
+        /// <summary>
+        /// Frees a texture that MakeTex made and clears the field. The textures are made on the
+        /// first GUI pass, so a window that never drew has none to free.
+        /// </summary>
+        private static void DestroyTex(ref Texture2D tex)
+        {
+            if (tex == null) return;
+            Destroy(tex);
+            tex = null;
+        }
+
         private void OnGUI()
         {
             InitStyles();
