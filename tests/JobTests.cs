@@ -144,6 +144,7 @@ public class JobTests
         // No denoiser, but gain and limiter still shape what is sent.
         double limited = Math.Tanh(8000 / 32768.0 / 0.9) * 0.9 * 32767;
         Assert.InRange(BitConverter.ToInt16(sent, sent.Length - 2), limited - 1, limited + 1);
+        Directory.Delete(dir, true);
     }
 
     [Fact]

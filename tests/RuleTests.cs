@@ -69,7 +69,7 @@ public class RuleTests
         float[] audio = Enumerable.Repeat(0.1f, 4800).ToArray();
         rnNoise.ProcessInPlace(audio, audio.Length);
 
-        Assert.True(audio.Skip(960).Take(960).Any(s => s > 0f && s < 0.1f));
+        Assert.Contains(audio.Skip(960).Take(960), s => s > 0f && s < 0.1f);
         for (int i = 481; i < audio.Length; i++) Assert.InRange(audio[i - 1] - audio[i], -1e-6f, 0.1f / 240);
         Assert.Equal(0f, audio[^1]);
     }
