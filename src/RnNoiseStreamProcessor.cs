@@ -32,7 +32,7 @@ namespace AirportMicFix
 
         public RnNoiseStreamProcessor(int sampleRate)
         {
-            RnNoiseNative.EnsureLoaded();
+            // MicFilterManager loaded the library once at start.
             if (!RnNoiseNative.IsAvailable || sampleRate != RequiredRate) return;
 
             _state = RnNoiseNative.rnnoise_create(IntPtr.Zero);
