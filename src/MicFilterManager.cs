@@ -92,9 +92,10 @@ namespace AirportMicFix
         {
             if (recorder == null) return;
 
-            // A recorder counts as new if it differs from the current one or was never set up.
-            // Otherwise only settings are reapplied.
-            bool isNewRecorder = ActiveRecorder != recorder || !_initializedRecorders.Contains(recorder.GetInstanceID());
+            // A recorder counts as new if it differs from the current one, was never set up, or
+            // lost its processor or DSP. Otherwise only settings are reapplied.
+            bool isNewRecorder = ActiveRecorder != recorder || !_initializedRecorders.Contains(recorder.GetInstanceID()) ||
+                                 ActiveProcessor == null || ActiveDsp == null;
             ActiveRecorder = recorder;
 
             if (!isNewRecorder)
@@ -182,10 +183,12 @@ namespace AirportMicFix
                 return;
             }
 
-            // ActiveRecorder is null or destroyed. Find scene recorder.
+            // ActiveRecorder is null or destroyed. Find scene recorder. A destroyed recorder never
+            // calls back, so a calibration running on it ends here.
             ActiveRecorder = null;
             ActiveDsp = null;
             ActiveProcessor = null;
+            IsCalibrating = false;
 
             // Look up active Recorders using FindObjectsByType
             Recorder[] recorders = UnityEngine.Object.FindObjectsByType<Recorder>(FindObjectsSortMode.None);

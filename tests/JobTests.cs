@@ -69,6 +69,13 @@ public class JobTests
         recorder.gameObject.SendMessage("PhotonVoiceRemoved");
         Host.Run(Host.ScanSeconds);
         Assert.True(Manager.ActiveProcessor.IsProcessorAttached);
+
+        // Something else destroys the processor and the DSP on the set-up recorder.
+        UnityEngine.Object.Destroy(Manager.ActiveProcessor);
+        UnityEngine.Object.Destroy(Manager.ActiveDsp);
+        Host.Run(Host.ScanSeconds);
+        Assert.True(recorder.gameObject.GetComponent<AirportMicProcessorComponent>().IsProcessorAttached);
+        Assert.NotNull(recorder.gameObject.GetComponent<WebRtcAudioDsp>());
     }
 
     [Fact]
@@ -193,6 +200,11 @@ public class JobTests
         Assert.Equal(0.04f * 1.15f + 0.004f, ModConfig.GateThreshold.Value, 4);
         Assert.True(ModConfig.Enabled.Value && ModConfig.NoiseGateEnabled.Value);
         Assert.Equal(ModConfig.GateThreshold.Value, recorder.VoiceDetectionThreshold);
+
+        // Leaving the lobby mid-calibration ends it, and the next lobby's recorder gets the gate.
+        Host.Click("Auto-Calibrate Noise Floor (Stay Quiet 2s)");
+        Assert.True(Host.Lobby().VoiceDetection);
+        Assert.False(Manager.IsCalibrating);
     }
 
     [Fact]
