@@ -92,6 +92,9 @@ namespace AirportMicFix
         {
             if (recorder == null) return;
 
+            // A destroyed recorder never calls back, so a calibration running on it ends here.
+            if (ActiveRecorder == null) IsCalibrating = false;
+
             // A recorder counts as new if it differs from the current one, was never set up, or
             // lost its processor or DSP. Otherwise only settings are reapplied.
             bool isNewRecorder = ActiveRecorder != recorder || !_initializedRecorders.Contains(recorder.GetInstanceID()) ||
@@ -183,12 +186,10 @@ namespace AirportMicFix
                 return;
             }
 
-            // ActiveRecorder is null or destroyed. Find scene recorder. A destroyed recorder never
-            // calls back, so a calibration running on it ends here.
+            // ActiveRecorder is null or destroyed. Find scene recorder.
             ActiveRecorder = null;
             ActiveDsp = null;
             ActiveProcessor = null;
-            IsCalibrating = false;
 
             // Look up active Recorders using FindObjectsByType
             Recorder[] recorders = UnityEngine.Object.FindObjectsByType<Recorder>(FindObjectsSortMode.None);
