@@ -53,10 +53,10 @@ namespace AirportMicFix
             // overshooting. Unscaled time keeps the meter moving when the game's time scale is
             // zero.
             float smoothingSpeed = rawTarget > _smoothedLevel ? 25f : 8f;
-            _smoothedLevel = Mathf.Lerp(_smoothedLevel, (float)rawTarget, Time.unscaledDeltaTime * smoothingSpeed);
+            _smoothedLevel = Mathf.Lerp(_smoothedLevel, rawTarget, Time.unscaledDeltaTime * smoothingSpeed);
 
             float vadTarget = mgr != null ? mgr.GetAiVadProbability() : 0f;
-            _smoothedVad = Mathf.Lerp(_smoothedVad, (float)vadTarget, Time.unscaledDeltaTime * 15f);
+            _smoothedVad = Mathf.Lerp(_smoothedVad, vadTarget, Time.unscaledDeltaTime * 15f);
         }
 
         private void ToggleMenu()
@@ -223,7 +223,7 @@ namespace AirportMicFix
 
             Rect barRect = new Rect(hudRect.x + 86f, hudRect.y + 9f, 88f, 12f);
             float gateMark = ModConfig.NoiseGateEnabled.Value ? ModConfig.GateThreshold.Value : -1f;
-            DrawLevelBar(barRect, (float)_smoothedLevel, gateMark, 0.35f);
+            DrawLevelBar(barRect, _smoothedLevel, gateMark, 0.35f);
         }
 
         private void DrawWindow(int id)
@@ -420,7 +420,7 @@ namespace AirportMicFix
             // The gate line on the main meter only appears when both the master switch and the
             // gate are on.
             float mainGateMark = ModConfig.Enabled.Value && ModConfig.NoiseGateEnabled.Value ? ModConfig.GateThreshold.Value : -1f;
-            DrawLevelBar(barRect, (float)_smoothedLevel, mainGateMark, 0.35f);
+            DrawLevelBar(barRect, _smoothedLevel, mainGateMark, 0.35f);
 
             if (ModConfig.Enabled.Value && ModConfig.AiNoiseSuppression.Value)
             {
@@ -434,7 +434,7 @@ namespace AirportMicFix
                 Rect vadBarRect = GUILayoutUtility.GetRect(10f, 12f, GUILayout.ExpandWidth(true));
                 float vadGateMark = ModConfig.AiSpeechGateEnabled.Value ? ModConfig.AiSpeechGateThreshold.Value : -1f;
                 // Speech probability is 0 to 1, so the scale is 1 and the bar always stays blue.
-                DrawLevelBar(vadBarRect, (float)_smoothedVad, vadGateMark, 1.0f, isBlueBar: true);
+                DrawLevelBar(vadBarRect, _smoothedVad, vadGateMark, 1.0f, isBlueBar: true);
             }
         }
 
@@ -444,7 +444,7 @@ namespace AirportMicFix
 
             // maxScale sets the level that fills the bar. With 0.35, a level of 0.1 fills about
             // 29% of the width. Red starts above about 0.30 and yellow above about 0.19.
-            float normalized = Mathf.Clamp01((float)value / maxScale);
+            float normalized = Mathf.Clamp01(value / maxScale);
             float fillW = rect.width * normalized;
             // Fills below 0.1% are skipped, so silence draws no sliver.
             if (normalized > 0.001f)
@@ -457,7 +457,7 @@ namespace AirportMicFix
             // off.
             if (thresholdMarker >= 0f)
             {
-                float markNorm = Mathf.Clamp01((float)thresholdMarker / maxScale);
+                float markNorm = Mathf.Clamp01(thresholdMarker / maxScale);
                 float markX = rect.x + (rect.width * markNorm);
                 // The line is 3 px wide, centred on the threshold, and sticks out 2 px above and
                 // below the bar. The gate slider's maximum of 0.25 puts it at about 71% of the
