@@ -197,7 +197,7 @@ namespace AirportMicFix
             GUI.backgroundColor = new Color(0.14f, 0.16f, 0.20f, 0.98f);
             // The window id must stay unique among GUI.Window calls. The returned rect is stored
             // so that a drag persists across frames.
-            _windowRect = GUI.Window(948213, _windowRect, DrawWindow, $"AirportMicFix v{"1.1.0"} (RNNoise AI)  [{ModConfig.ToggleMenuKey.Value}]");
+            _windowRect = GUI.Window(948213, _windowRect, DrawWindow, $"AirportMicFix v{Plugin.PluginVersion} (RNNoise AI)  [{ModConfig.ToggleMenuKey.Value}]");
             GUI.backgroundColor = oldBg;
         }
 

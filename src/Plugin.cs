@@ -9,10 +9,11 @@ namespace AirportMicFix
     /// The BepInEx entry point: binds the settings, applies the Harmony patches and creates the
     /// manager and the window.
     /// </summary>
-    [BepInPlugin(PluginGuid, "AirportMicFix", "1.1.0")]
+    [BepInPlugin(PluginGuid, "AirportMicFix", PluginVersion)]
     public sealed class Plugin : BaseUnityPlugin
     {
         public const string PluginGuid = "com.airportmicfix.plugin";
+        public const string PluginVersion = "1.1.0";
 
         internal static ManualLogSource Log;
 
@@ -28,7 +29,7 @@ namespace AirportMicFix
             DontDestroyOnLoad(host);
             host.AddComponent<MicFilterManager>();
             host.AddComponent<MicFilterUI>();
-            Log.LogInfo("AirportMicFix 1.1.0 loaded.");
+            Log.LogInfo($"AirportMicFix {PluginVersion} loaded.");
         }
     }
 }
