@@ -111,7 +111,7 @@ namespace AirportMicFix
 
             bool sampleRateWasChanged = false;
             // Set Photon Voice recorder sampling rate to 48kHz for native RNNoise AI processing!
-            if ((int)recorder.SamplingRate != 48000)
+            if (recorder.SamplingRate != POpusCodec.Enums.SamplingRate.Sampling48000)
             {
                 recorder.SamplingRate = POpusCodec.Enums.SamplingRate.Sampling48000;
                 sampleRateWasChanged = true;
@@ -279,8 +279,7 @@ namespace AirportMicFix
                     StatusMessage = $"RNNoise AI ACTIVE ({ActiveProcessor.ActiveSampleRate / 1000} kHz) + Noise Gate";
                 else
                 {
-                    string dllErr = RnNoiseNative.IsAvailable ? "RNNoise ready — waiting for voice stream..." : $"RNNoise DLL error: {RnNoiseNative.LoadError}";
-                    StatusMessage = dllErr;
+                    StatusMessage = RnNoiseNative.IsAvailable ? "RNNoise ready — waiting for voice stream..." : $"RNNoise DLL error: {RnNoiseNative.LoadError}";
                 }
             }
             else
