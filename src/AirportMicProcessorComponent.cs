@@ -69,7 +69,7 @@ namespace AirportMicFix
             // output never reaches the ceiling, and it also compresses below it. For example, with
             // a ceiling of 0.8 an input of 0.8 becomes tanh(1) * 0.8 ≈ 0.609.
             float ceiling = UnityEngine.Mathf.Clamp(ModConfig.LimiterCeiling.Value, 0.2f, 1.0f);
-            float peakTmp = 0f;
+            float peak = 0f;
 
             for (int i = 0; i < buf.Length; i++)
             {
@@ -93,9 +93,9 @@ namespace AirportMicFix
                 // The peak is taken after gain and limiting, so it reflects what is sent rather
                 // than what the mic captured.
                 float absF = f < 0f ? -f : f;
-                if (absF > peakTmp) peakTmp = absF;
+                if (absF > peak) peak = absF;
             }
-            LastPeakNormalized = peakTmp;
+            LastPeakNormalized = peak;
 
             return buf;
         }
